@@ -147,7 +147,7 @@ namespace DalteTec.Configurator
             if (Settings.Default.ServerName.IndexOfAny(new[] { ' ', '\t', '"' }) >= 0)
                 return false;
 
-            if (Settings.Default.ServerPort < 1 || Settings.Default.ServerPort > 65536)
+            if (Settings.Default.ServerPort < 1 || Settings.Default.ServerPort > 65535)
                 return false;
 
             if (Settings.Default.UseAuth)
@@ -159,7 +159,7 @@ namespace DalteTec.Configurator
                     return false;
             }
 
-            if (Settings.Default.ListenPort < 1 || Settings.Default.ListenPort > 65536)
+            if (Settings.Default.ListenPort < 1 || Settings.Default.ListenPort > 65535)
                 return false;
 
             return true;
@@ -167,6 +167,10 @@ namespace DalteTec.Configurator
 
         static string ConstructArgs()
         {
+            // The spool folder must exist before the relay starts, and making it also makes its
+            // parent, where the auth file is written; CreateDirectory does nothing if it exists.
+            Directory.CreateDirectory(sSpoolPath);
+
             StringBuilder args = new StringBuilder();
 
             args.Append(@"--as-proxy ");
@@ -213,9 +217,6 @@ namespace DalteTec.Configurator
             args.Append(Settings.Default.ListenPort);
             args.Append(@" ");
 
-            // The spool folder must exist before the relay starts; CreateDirectory does nothing if
-            // it already exists.
-            Directory.CreateDirectory(sSpoolPath);
             args.Append(@"--spool-dir """);
             args.Append(sSpoolPath);
             args.Append(@""" ");
