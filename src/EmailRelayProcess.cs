@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
@@ -128,8 +129,16 @@ namespace DalteTec.Configurator
             {
                 // Matches on the full executable path, not only the process name, so an emailrelay
                 // started from another folder is never found, stopped or reported as running here.
-                if (String.Equals(proc.MainModule.FileName, sEmailRelayPath, StringComparison.InvariantCultureIgnoreCase))
-                    return proc;
+                // Reading the main module of another user's or another bitness's process is denied;
+                // such a process is passed over instead of failing the status, start or stop.
+                try
+                {
+                    if (String.Equals(proc.MainModule.FileName, sEmailRelayPath, StringComparison.InvariantCultureIgnoreCase))
+                        return proc;
+                }
+                catch (Win32Exception)
+                {
+                }
             }
             return null;
         }
